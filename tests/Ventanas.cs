@@ -1,6 +1,6 @@
-// Los trabajos del lanzador a través de su ventana. La carpeta del lanzador
-// es la de salida de las pruebas, compartida, así que van todas en esta clase,
-// una tras otra.
+// Los trabajos del lanzador a través de su ventana: arranque, comprobación
+// y actualización. La carpeta del lanzador es la de salida de las
+// pruebas, compartida, así que van todas en esta clase, una tras otra.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -16,13 +16,23 @@ namespace Dranetix.Tests
     public sealed class Ventanas : IDisposable
     {
         private static readonly string carpeta = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string publicacion = Path.Combine(Path.GetTempPath(), "dranetix-pub-" + Guid.NewGuid().ToString("N"));
+        private Process servidor;
         private Ventana ventana;
 
         public void Dispose()
         {
             if (ventana != null && !ventana.IsDisposed) ventana.Dispose();
-            foreach (string f in new string[] { "launcher.ini", "launcher.log", "version.txt", "estado.txt", "algo.viejo" })
+            if (servidor != null)
+            {
+                servidor.Kill();
+                servidor.Dispose();
+            }
+            if (Directory.Exists(publicacion)) Directory.Delete(publicacion, true);
+            foreach (string f in new string[] { "launcher.ini", "launcher.log", "version.txt", "estado.txt", "algo.viejo", "opciones.txt", "bien.txt" })
                 File.Delete(Path.Combine(carpeta, f));
+            foreach (string d in new string[] { "datos" })
+                if (Directory.Exists(Path.Combine(carpeta, d))) Directory.Delete(Path.Combine(carpeta, d), true);
         }
 
         [Fact]
@@ -36,6 +46,37 @@ namespace Dranetix.Tests
             Assert.Equal("No pude comprobar actualizaciones. Puedes jugar igual.", Estado());
             Assert.False(File.Exists(Path.Combine(carpeta, "algo.viejo")));
             Assert.Contains("---- arranque ", File.ReadAllText(Path.Combine(carpeta, "launcher.log")));
+        }
+
+        [Fact]
+        public void ActualizaLoQueFaltaOEstaMal()
+        {
+            Publicar("7", "opciones.txt", "contenido nuevo", "datos/mapa.txt", "mapa", "bien.txt", "ya estaba");
+            File.WriteAllText(Path.Combine(carpeta, "opciones.txt"), "contenido viejo");
+            string bien = Path.Combine(carpeta, "bien.txt");
+            File.WriteAllText(bien, "ya estaba");
+            DateTime fecha = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(bien, fecha);
+
+            AbrirHastaJugar();
+
+            Assert.Equal("Actualizado a la version 7.", Estado());
+            Assert.Equal("contenido nuevo", File.ReadAllText(Path.Combine(carpeta, "opciones.txt")));
+            Assert.Equal("mapa", File.ReadAllText(Path.Combine(carpeta, "datos", "mapa.txt")));
+            Assert.Equal(fecha, File.GetLastWriteTimeUtc(bien));
+            Assert.Equal("7", File.ReadAllText(Path.Combine(carpeta, "version.txt")));
+        }
+
+        [Fact]
+        public void AlDiaNoPideMasQueLaVersion()
+        {
+            Publicar("7", "datos/mapa.txt", "mapa");
+            File.WriteAllText(Path.Combine(carpeta, "version.txt"), "7");
+
+            AbrirHastaJugar();
+
+            Assert.Equal("Cliente al dia (7).", Estado());
+            Assert.False(File.Exists(Path.Combine(carpeta, "datos", "mapa.txt")));
         }
 
         private void AbrirHastaJugar()
@@ -76,9 +117,45 @@ namespace Dranetix.Tests
             return puerto;
         }
 
+        private static void ApuntarA(string url)
+        {
+            File.WriteAllText(Path.Combine(carpeta, "launcher.ini"), "base=" + url + "\n");
+        }
+
         private static void ApuntarAPuertoCerrado()
         {
-            File.WriteAllText(Path.Combine(carpeta, "launcher.ini"), "base=http://127.0.0.1:" + PuertoLibre() + "/cliente/\n");
+            ApuntarA("http://127.0.0.1:" + PuertoLibre() + "/cliente/");
+        }
+
+        // Escribe la publicación (version.txt y pares ruta, contenido bajo
+        // archivos/), arranca el servidor sustituto y apunta launcher.ini a él.
+        private void Publicar(string version, params string[] ficheros)
+        {
+            Directory.CreateDirectory(publicacion);
+            File.WriteAllText(Path.Combine(publicacion, "version.txt"), version);
+            for (int i = 0; i < ficheros.Length; i += 2)
+            {
+                string ruta = Path.Combine(publicacion, "archivos", ficheros[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+                File.WriteAllText(ruta, ficheros[i + 1]);
+            }
+
+            string url = "http://127.0.0.1:" + PuertoLibre() + "/cliente/";
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(carpeta, "servidor.exe"), "\"" + publicacion + "\" " + new Uri(url).Port);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            servidor = Process.Start(psi);
+            servidor.BeginOutputReadLine();
+            Esperar(delegate
+            {
+                try
+                {
+                    using (WebClient w = new WebClient()) w.DownloadString(url + "version.json");
+                    return true;
+                }
+                catch (WebException) { return false; }
+            });
+            ApuntarA(url);
         }
     }
 }
