@@ -1,5 +1,5 @@
-// Los trabajos del lanzador a través de su ventana: arranque, comprobación
-// y actualización. La carpeta del lanzador es la de salida de las
+// Los trabajos del lanzador a través de su ventana: arranque, comprobación,
+// actualización y «Jugar». La carpeta del lanzador es la de salida de las
 // pruebas, compartida, así que van todas en esta clase, una tras otra.
 using System;
 using System.Diagnostics;
@@ -29,9 +29,9 @@ namespace Dranetix.Tests
                 servidor.Dispose();
             }
             if (Directory.Exists(publicacion)) Directory.Delete(publicacion, true);
-            foreach (string f in new string[] { "launcher.ini", "launcher.log", "version.txt", "estado.txt", "algo.viejo", "opciones.txt", "bien.txt" })
+            foreach (string f in new string[] { "launcher.ini", "launcher.log", "version.txt", "estado.txt", "partidas.txt", "algo.viejo", "opciones.txt", "bien.txt" })
                 File.Delete(Path.Combine(carpeta, f));
-            foreach (string d in new string[] { "datos" })
+            foreach (string d in new string[] { "datos", "perfiles" })
                 if (Directory.Exists(Path.Combine(carpeta, d))) Directory.Delete(Path.Combine(carpeta, d), true);
         }
 
@@ -77,6 +77,29 @@ namespace Dranetix.Tests
 
             Assert.Equal("Cliente al dia (7).", Estado());
             Assert.False(File.Exists(Path.Combine(carpeta, "datos", "mapa.txt")));
+        }
+
+        [Fact]
+        public void JugarAbreUnaVentanaPorCuentaYSeCierra()
+        {
+            ApuntarAPuertoCerrado();
+            AbrirHastaJugar();
+
+            Privado<NumericUpDown>("cuentas").Value = 3;
+            Privado<CheckBox>("perfiles").Checked = true;
+            Privado<Button>("jugar").PerformClick();
+
+            string partidas = Path.Combine(carpeta, "partidas.txt");
+            Esperar(delegate { return File.Exists(partidas) && File.ReadAllLines(partidas).Length == 3; });
+            string[] lineas = File.ReadAllLines(partidas);
+            Assert.DoesNotContain("perfiles", lineas[0]);
+            for (int i = 2; i <= 3; i++)
+            {
+                string propio = Path.Combine(carpeta, "perfiles", "ventana-" + i);
+                Assert.Equal(propio, lineas[i - 1]);
+                Assert.True(Directory.Exists(propio));
+            }
+            Assert.True(ventana.IsDisposed);
         }
 
         private void AbrirHastaJugar()
