@@ -163,8 +163,9 @@ namespace Dranetix.Tests
                 File.WriteAllText(ruta, ficheros[i + 1]);
             }
 
-            string url = "http://127.0.0.1:" + PuertoLibre() + "/cliente/";
-            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(carpeta, "servidor.exe"), "\"" + publicacion + "\" " + new Uri(url).Port);
+            int puerto = PuertoLibre();
+            string url = "http://127.0.0.1:" + puerto + "/cliente/";
+            ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(carpeta, "servidor.exe"), "\"" + publicacion + "\" " + puerto);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             servidor = Process.Start(psi);
