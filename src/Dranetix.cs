@@ -453,9 +453,10 @@ namespace Dranetix
                 List<string> falladas = new List<string>();
                 foreach (Entrada e in pendientes)
                 {
+                    int n = hechos + 1;
                     EnHilo(delegate
                     {
-                        estado.Text = "Actualizando " + (hechos + 1) + " de " + pendientes.Count + "  (" + Legible(total) + ")";
+                        estado.Text = "Actualizando " + n + " de " + pendientes.Count + "  (" + Legible(total) + ")";
                     });
 
                     if (!BajarFichero(e)) falladas.Add(e.Ruta);
