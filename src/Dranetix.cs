@@ -501,7 +501,7 @@ namespace Dranetix
 
         private static string Legible(long bytes)
         {
-            if (bytes >= (long)1024 * 1024 * 1024) return (bytes / 1024.0 / 1024.0 / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " GB";
+            if (bytes >= 1024 * 1024 * 1024) return (bytes / 1024.0 / 1024.0 / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " GB";
             if (bytes >= 1024 * 1024) return (bytes / 1024.0 / 1024.0).ToString("0.0", CultureInfo.InvariantCulture) + " MB";
             return Math.Max(1, bytes / 1024) + " KB";
         }
